@@ -839,4 +839,10 @@ namespace InstallDatabase
             
         }
     }
+
+    enum DatabaseTypes
+    {
+        Oracle,
+        SqlServer
+    }
 }

@@ -1930,7 +1930,7 @@ namespace InstallDatabase
                                                           GlobalSettings.Current.DatabasePw);
                 }
 
-                // A license-server install gets an empty URL. Otherwise the configured SplmUrl is
+                // A license-server install gets an empty URL. Otherwise the configured CallavikUrl is
                 // written.
                 if (GlobalSettings.Current.IsCreateLicenseServer)
                 {
@@ -1939,7 +1939,7 @@ namespace InstallDatabase
                 else
                 {
                     objSettings.UpdateSPFAppServerConfig(strDatabase, strConnectionString, 
-                                                     "MMS", GlobalSettings.Current.SplmUrl);
+                                                     "MMS", GlobalSettings.Current.CallavikUrl);
                 }
             }
             catch (Exception ex)
