@@ -133,6 +133,7 @@ namespace InstallDatabase
             // names unless something sets this flag later.
             GlobalSettings.Current.IsCreatingLicenseServer = false;
             LoadParamsFromXMLFile();
+            SysPassword.Password = GlobalSettings.Current.SysPw;
         }
 
         /// <summary>
@@ -224,6 +225,7 @@ namespace InstallDatabase
             switch (StepIndex)
             {
                 case 0:
+                    GlobalSettings.Current.SysPw = SysPassword.Password;
                     if (NextOnDbSystem() == false)
                     {
                         return;
@@ -232,9 +234,13 @@ namespace InstallDatabase
                     // tab opens with proposals. This runs on every pass from step 0, so values
                     // typed on the schema page are replaced after going Back and Next again.
                     NextInitSchemaWindow();
+                    tbDatabasePassword.Password = GlobalSettings.Current.DatabasePw;
+                    tbDatabasePasswordConfirm.Password = GlobalSettings.Current.DatabasePwCnfrm;
                     StepIndex = 1;
                     break;
                 case 1:
+                    GlobalSettings.Current.DatabasePw = tbDatabasePassword.Password;
+                    GlobalSettings.Current.DatabasePwCnfrm = tbDatabasePasswordConfirm.Password;
                     // No finally block here, so every early return resets the cursor itself.
                     this.Cursor = Cursors.Wait;
                     if (GlobalSettings.Current.IsOracle)
@@ -1013,6 +1019,7 @@ namespace InstallDatabase
                 }
 
                 ShowPro(95, "Updating Configuration files");
+                SpfDatabaseManager.WriteConfigFile();
 
             ShowPro(100, "Creating sites finished");
             Thread.CurrentThread.Abort();
