@@ -986,6 +986,7 @@ namespace InstallDatabase
         }
         private bool CreateSites()
         {
+            SaveParamsIntoXMLFile(Commons.XMLFileFullName);
             return true;
         }
 
