@@ -47,26 +47,31 @@ namespace InstallDatabase
                 Directory.CreateDirectory(dataDir);
                 Console.Write("Skapar katalogen " + dataDir);
             }
+            if (!Directory.Exists(serverDir)) Directory.CreateDirectory(serverDir);
+            if (!Directory.Exists(binDir)) Directory.CreateDirectory(binDir);
 
+            // Databasfilerna får SQL Server-instansens tjänst, som fäster dem nedan. Inställningsfilerna
+            // får programmets användare ändra, men inte deras behörigheter.
+            string sqlServiceAccount = @"NT SERVICE\MSSQL$ECONEXACT";
             Console.Write("Kopierar filen Bolagslistan.mdf (kan ta flera minuter)...\r\n");
             File.Copy(@"Files\Bolagslistan.mdf", dataDir + @"\Bolagslistan.mdf", true);
-            AddFileSecurity(dataDir + @"\Bolagslistan.mdf", @"Everyone", FileSystemRights.FullControl, AccessControlType.Allow);
+            AddFileSecurity(dataDir + @"\Bolagslistan.mdf", sqlServiceAccount, FileSystemRights.FullControl, AccessControlType.Allow);
 
             Console.Write("Kopierar filen Bolagslistan_log.ldf...\r\n");
             File.Copy(@"Files\Bolagslistan_log.ldf", dataDir + @"\Bolagslistan_log.ldf", true);
-            AddFileSecurity(dataDir + @"\Bolagslistan_log.ldf", @"Everyone", FileSystemRights.FullControl, AccessControlType.Allow);
+            AddFileSecurity(dataDir + @"\Bolagslistan_log.ldf", sqlServiceAccount, FileSystemRights.FullControl, AccessControlType.Allow);
 
             Console.Write("Kopierar filen EEsrvset.bin...\r\n");
             File.Copy(@"Files\EEsrvset.bin", serverDir + @"\EEsrvset.bin", true);
-            AddFileSecurity(serverDir + @"\EEsrvset.bin", @"Everyone", FileSystemRights.FullControl, AccessControlType.Allow);
+            AddFileSecurity(serverDir + @"\EEsrvset.bin", @"BUILTIN\Users", FileSystemRights.Modify, AccessControlType.Allow);
 
             Console.Write("Kopierar filen LB_UI.frm...\r\n");
             File.Copy(@"Files\LB_UI.frm", binDir + @"\LB_UI.frm", true);
-            AddFileSecurity(binDir + @"\LB_UI.frm", @"Everyone", FileSystemRights.FullControl, AccessControlType.Allow);
+            AddFileSecurity(binDir + @"\LB_UI.frm", @"BUILTIN\Users", FileSystemRights.Modify, AccessControlType.Allow);
 
             Console.Write("Kopierar filen EEsettings.txt...\r\n");
             File.Copy(@"Files\EEsettings.txt", installDir + @"\EEsettings.txt", true);
-            AddFileSecurity(installDir + @"\EEsettings.txt", @"Everyone", FileSystemRights.FullControl, AccessControlType.Allow);
+            AddFileSecurity(installDir + @"\EEsettings.txt", @"BUILTIN\Users", FileSystemRights.Modify, AccessControlType.Allow);
 
             // Anslut till servern
             SqlConnection conn = new SqlConnection();
@@ -80,8 +85,8 @@ namespace InstallDatabase
                 cmd.Connection = conn;
                 cmd.CommandType = System.Data.CommandType.Text;
                 string cmdString = "CREATE DATABASE Bolagslistan1" +
-                                   " ON PRIMARY (FILENAME = '" + dataDir.Replace("'", "''") + "\\Bolagslistan.mdf')," +
-                                    " FILEGROUP DB_Log (FILENAME = '" + dataDir.Replace("'", "''") + "\\Bolagslistan_log.ldf')" + //lGrupp for loggfil
+                                   " ON PRIMARY (FILENAME = '" + dataDir.Replace("'", "''") + "\\Bolagslistan.mdf')" +
+                                    " LOG ON (FILENAME = '" + dataDir.Replace("'", "''") + "\\Bolagslistan_log.ldf')" + //loggfilen
                                     " FOR ATTACH";
 
                 cmd.CommandText = cmdString;
@@ -110,8 +115,6 @@ namespace InstallDatabase
                 cmd.Connection = conn;
                 cmd.CommandType = System.Data.CommandType.Text;
                 string cmdString = @"CREATE LOGIN [BolagUser1] WITH PASSWORD=N'<password>', DEFAULT_DATABASE=[Bolagslistan1], DEFAULT_LANGUAGE=[Svenska], CHECK_EXPIRATION=OFF, CHECK_POLICY=OFF" +
-                                    " ; " +
-                                    "EXEC sys.sp_addsrvrolemember @loginame = N'BolagUser1', @rolename = N'sysadmin'" +
                                     " ; " +
                                     "USE [Bolagslistan1]" +
                                     " ; " +

@@ -91,7 +91,7 @@ namespace SqlServerStandIn
                 if (first == "CREATE" && second == "DATABASE" && words.Count > 2)
                     CreateDatabase(words);
                 else if (first == "CREATE" && second == "LOGIN" && words.Count > 2)
-                    CreateLogin(words);
+                    CreateLogin(session, words);
                 else if (first == "CREATE" && second == "USER" && words.Count > 2)
                     CreateUser(session, words);
                 else if (first == "USE" && words.Count == 2)
@@ -132,9 +132,13 @@ namespace SqlServerStandIn
             AddDatabase(name, files.ToArray());
         }
 
-        // CREATE LOGIN name WITH PASSWORD = N'...', DEFAULT_DATABASE = [db], ...
-        void CreateLogin(List<string> words)
+        // CREATE LOGIN name WITH PASSWORD = N'...', DEFAULT_DATABASE = [db], ...: for members of
+        // sysadmin or securityadmin.
+        void CreateLogin(Session session, List<string> words)
         {
+            HashSet<string> roles = logins[session.Login].ServerRoles;
+            if (!roles.Contains("sysadmin") && !roles.Contains("securityadmin"))
+                throw new SqlServerError(15247, "User does not have permission to perform this action.");
             string name = words[2];
             Dictionary<string, string> options = Options(words, 4);
             if (words.Count < 4 || words[3].ToUpperInvariant() != "WITH" || !options.ContainsKey("PASSWORD"))

@@ -1,4 +1,5 @@
 using System;
+using System.Data.SqlClient;
 using System.Diagnostics;
 using System.IO;
 using System.Net;
@@ -112,6 +113,14 @@ namespace InstallDataBase.Tests
             Assert.Equal("content of EEsrvset.bin", File.ReadAllText(Path.Combine(appDir, "Server", "EEsrvset.bin")));
             Assert.Equal("content of LB_UI.frm", File.ReadAllText(Path.Combine(appDir, "BIN", "LB_UI.frm")));
             Assert.Equal("content of EEsettings.txt", File.ReadAllText(Path.Combine(appDir, "EEsettings.txt")));
+
+            // The application's login owns its database, and is no administrator of the server.
+            using (var conn = new SqlConnection(@"User ID=BolagUser1; Password=<password>; Data Source=.\ECONEXACT;"))
+            {
+                conn.Open();
+                var error = Assert.Throws<SqlException>(() => new SqlCommand("CREATE LOGIN [Other] WITH PASSWORD=N'other'", conn).ExecuteNonQuery());
+                Assert.Equal(15247, error.Number);
+            }
 
             string repeat = SqlPart(RunInstaller("del"));
             Assert.Contains("Databasen är redan fäst", repeat);
