@@ -20,8 +20,8 @@ namespace InstallDatabase
 
             // With no arguments, a blank first argument or "-U", the folders come from this
             // executable's own location: SPF is the base directory and MMS is its parent. Any
-            // other first argument is used as both. The count test comes first so that Args[0] is
-            // never read from an empty array.
+            // other first argument is the MMS folder, and SPF is its SpfFiles subfolder. The count
+            // test comes first so that Args[0] is never read from an empty array.
             if ((0 == e.Args.Count())
                 || (String.IsNullOrWhiteSpace(e.Args[0])
                 || ("-U".Equals(e.Args[0]))))
@@ -34,7 +34,7 @@ namespace InstallDatabase
             else
             {
                 Commons.MmsInstallDir = e.Args[0];
-                Commons.SPFInstallDir = Commons.MmsInstallDir;
+                Commons.SPFInstallDir = Path.Combine(Commons.MmsInstallDir, "SpfFiles");
             }
             // All SPF paths below derive from SPFInstallDir. For example, trace logs go to
             // <SPF>\Server Files\TraceLogs.
@@ -64,17 +64,17 @@ namespace InstallDatabase
 
             Commons.ServerManagerXML = Path.Combine(Commons.SPFSrvMgrInstallDir, Commons.SVRMGR_XML);
 
-            // These MMS files come from MmsInstallDir, which differs from SPFInstallDir only when
-            // the folders are derived from the executable.
+            // These MMS files come from MmsInstallDir, the folder above SPFInstallDir.
             Commons.MmsConfigureFileName = Path.Combine(Commons.MmsInstallDir, "Web.config");
             Commons.XMLFileFullName = Path.Combine(Commons.MmsInstallDir, "Settings", "ServerSettings.xml");
 
-            // This runs before the elevation check, so the non-elevated first instance rewrites
-            // the trace settings as well as any relaunched copy.
+            // The elevation check comes first, so a non-administrator instance relaunches itself
+            // before it creates folders or rewrites the trace settings; only the elevated copy
+            // does that.
+            CheckAdministrator();
+
             UpdateSpfTraceLogsFolder();
             base.OnStartup(e);
-
-            CheckAdministrator();
 
             // Uninstall mode stops once the trace settings are updated and the rights are checked,
             // so no window opens.
@@ -95,9 +95,11 @@ namespace InstallDatabase
 
             if (!principal.IsInRole(WindowsBuiltInRole.Administrator))
             {
-                // The relaunched copy gets no arguments, so it always takes the folder layout from
-                // its own location and never sees "-U".
+                // The relaunched copy gets the same arguments, so it takes the same folders and sees
+                // "-U". Each is quoted, its trailing backslashes doubled so that they stay its own.
                 ProcessStartInfo processInfo = new ProcessStartInfo(Assembly.GetExecutingAssembly().CodeBase);
+                processInfo.Arguments = String.Join(" ", Environment.GetCommandLineArgs().Skip(1)
+                    .Select(a => "\"" + a + new String('\\', a.Length - a.TrimEnd('\\').Length) + "\""));
                 processInfo.UseShellExecute = true;
                 processInfo.Verb = "runas";
                 // A declined elevation prompt makes Process.Start throw. It is swallowed, so both
