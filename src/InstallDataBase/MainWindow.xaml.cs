@@ -443,10 +443,10 @@ namespace InstallDatabase
                     GlobalSettings.Current.DatabaseUserName = "MMS_DATA";
                 }
 
-                // Both fields get the same default so the confirmation check passes unless the
-                // user changes one of them.
-                GlobalSettings.Current.DatabasePw = "oracle";
-                GlobalSettings.Current.DatabasePwCnfrm = "oracle";
+                // No password is proposed: the user types the data user's password and its
+                // confirmation, which the checks on Next ask for.
+                GlobalSettings.Current.DatabasePw = string.Empty;
+                GlobalSettings.Current.DatabasePwCnfrm = string.Empty;
             }
             else
             {
@@ -571,11 +571,11 @@ namespace InstallDatabase
                         return false;
                     }
 
-                    // The server counts as local when its name contains this machine's name,
-                    // ignoring case. "DBHOST\SQLEXPRESS" on machine "dbhost" is local. So is
-                    // "DB10" on machine "DB1". "." and "localhost" do not contain the machine
-                    // name, so they take the remote path.
-                    if (!GlobalSettings.Current.OracleAlias.ToLower().Contains(Environment.MachineName.ToLower()))
+                    // The server counts as local when its host, the part before any "\" or ",",
+                    // is ".", "(local)", "localhost" or this machine's name, ignoring case.
+                    // "DBHOST\SQLEXPRESS" on machine "dbhost" is local; "DB10" on machine "DB1" is
+                    // not.
+                    if (!new[] { ".", "(local)", "localhost", Environment.MachineName }.Contains(GlobalSettings.Current.OracleAlias.Split('\\', ',')[0].Trim(), StringComparer.OrdinalIgnoreCase))
                     {
                         // A path starting with "\" is taken as UNC. Any other path on a remote
                         // server is allowed after the OK prompt without checking that it exists,
@@ -805,7 +805,7 @@ namespace InstallDatabase
 
                     // Unlike NextOnDataSchemaSqlSrv, the remote case has no UNC prompt here. The
                     // file always has to exist as seen from this machine.
-                    if (!GlobalSettings.Current.OracleAlias.ToLower().Contains(Environment.MachineName.ToLower()))
+                    if (!new[] { ".", "(local)", "localhost", Environment.MachineName }.Contains(GlobalSettings.Current.OracleAlias.Split('\\', ',')[0].Trim(), StringComparer.OrdinalIgnoreCase))
                     {
                         if (!File.Exists(GlobalSettings.Current.DataDumpFile))
                         {
@@ -1010,6 +1010,9 @@ namespace InstallDatabase
         /// </summary>
         void CreateSitesAndDatabase()
         {
+            const string typename = "{0} in CreateSitesAndDatabase";
+            try
+            {
             ShowPro(20, "Importing Database");
 
                 if (GlobalSettings.Current.IsNotDBExisting)
@@ -1023,6 +1026,13 @@ namespace InstallDatabase
                 SpfDatabaseManager.WriteConfigFile();
 
             ShowPro(100, "Creating sites finished");
+            }
+            catch (Exception ex)
+            {
+                // An error on this thread is shown here, where it would otherwise end the process.
+                // Next stays disabled, since the page did not reach 100.
+                ShowErrorMessage(typename, ex);
+            }
             Thread.CurrentThread.Abort();
         }
 
@@ -1400,6 +1410,7 @@ namespace InstallDatabase
                 {
                     siteName = vdObj as string;
                 }
+                subkey.Close();
             }
 
             return siteName;
