@@ -295,10 +295,9 @@ namespace InstallDatabase
 
                     if (settingTempNode.Name == "Directory")
                     {
-                        // Directory and the service directories below always point under
-                        // MMSServer, whatever site name is passed, while names such as VirDirName
-                        // follow the site name.
-                        settingTempNode.InnerText = Path.Combine(mstrWebSitesFolder, "MMSServer");
+                        // Directory and the service directories below point under the site's
+                        // folder, <site>Server, the same name as VirDirName.
+                        settingTempNode.InnerText = Path.Combine(mstrWebSitesFolder, pstrSiteName + "Server");
                     }
 
                     if (settingTempNode.Name == "FSSettings")
@@ -314,7 +313,7 @@ namespace InstallDatabase
 
                             if (fsTempNode.Name == "FSDirectory")
                             {
-                                fsTempNode.InnerText = Path.Combine(mstrWebSitesFolder, "MMSServer", "SPFFileService");
+                                fsTempNode.InnerText = Path.Combine(mstrWebSitesFolder, pstrSiteName + "Server", "SPFFileService");
                             }
                         }
                     }
@@ -330,7 +329,7 @@ namespace InstallDatabase
 
                             if (cacheSrvTempNode.Name == "CacheServiceDirectory")
                             {
-                                cacheSrvTempNode.InnerText = Path.Combine(mstrWebSitesFolder, "MMSServer", "SPFCacheService");
+                                cacheSrvTempNode.InnerText = Path.Combine(mstrWebSitesFolder, pstrSiteName + "Server", "SPFCacheService");
                             }
                         }
                     }
@@ -346,7 +345,7 @@ namespace InstallDatabase
 
                             if (configSrvTempNode.Name == "ConfigServiceDirectory")
                             {
-                                configSrvTempNode.InnerText = Path.Combine(mstrWebSitesFolder, "MMSServer", "SPFConfigService");
+                                configSrvTempNode.InnerText = Path.Combine(mstrWebSitesFolder, pstrSiteName + "Server", "SPFConfigService");
                             }
                         }
                     }

@@ -101,6 +101,16 @@ namespace InstallDataBase.Tests
         }
 
         [Fact]
+        public void AnotherSiteNameGivesThatSitesFolders()
+        {
+            new ConfigurationSettings(installDir).UpdateServerManagerXML("QA");
+
+            Assert.Equal("QAServer", Value(serverManagerXml, "//site/VirDirName"));
+            Assert.Equal(Path.Combine(webSites, "QAServer"), Value(serverManagerXml, "//site/Directory"));
+            Assert.Equal(Path.Combine(webSites, "QAServer", "SPFFileService"), Value(serverManagerXml, "//FSSettings/FSDirectory"));
+        }
+
+        [Fact]
         public void OracleUpdateTakesTheOracleValuesAndKeepsTheLicenceUrlWhenNoneIsSet()
         {
             new ConfigurationSettings(installDir).UpdateSPFAppServerConfig("Oracle", "", "MMS", "");
