@@ -851,13 +851,12 @@ namespace InstallDatabase
                 GetConnectionString(strWebConfig, out strConnectionString); 
                 if (GlobalSettings.Current.IsOracle)
                 {                    
-                    // The import's bool result is not checked. blnOk reflects only the config file
-                    // check and the lookup above.
-                    ImportOracleDB();
+                    // The import's own result is returned.
+                    blnOk = ImportOracleDB();
                 }
                 else
                 {
-                    ImportSQLDB();
+                    blnOk = ImportSQLDB();
                 }
             }
             catch (Exception ex)
@@ -1217,13 +1216,12 @@ namespace InstallDatabase
             bool blnOk = true;
             try
             {
-                // Derived name example: time "10:45 AM" becomes "10.45 AM", and Remove(Length - 3)
-                // drops " AM", leaving "10.45". Slashes in the short date become dots. The result
-                // looks like "DBCreation<date>_10.45.log". The Remove assumes the short time ends
-                // with a three-character suffix.
-                string strLogNow = System.DateTime.Now.ToShortTimeString();
+                // Derived name example: the time is hours and minutes on the 24-hour clock, so
+                // 10:45 PM gives "22.45". Slashes in the short date become dots. The result looks
+                // like "DBCreation<date>_22.45.log".
+                string strLogNow = System.DateTime.Now.ToString("HH:mm");
                 string strNowDT = System.DateTime.Now.ToShortDateString().Replace("/", ".") + "_" 
-                                 + strLogNow.Replace(":", ".").Remove(strLogNow.Length - 3); 
+                                 + strLogNow.Replace(":", "."); 
                 mstrDBCreationLog = DefaultLogPath + "\\DBCreation" + strNowDT + ".log";
                 // DefaultLogPath is derived from the dump path, so this folder sits beside the
                 // dump file.
@@ -1278,9 +1276,9 @@ namespace InstallDatabase
             bool blnOk = true;
             try
             {
-                string strLogNow = System.DateTime.Now.ToShortTimeString();
+                string strLogNow = System.DateTime.Now.ToString("HH:mm");
                 string strNowDT = System.DateTime.Now.ToShortDateString().Replace("/", ".") + "_"
-                                 + strLogNow.Replace(":", ".").Remove(strLogNow.Length - 3);
+                                 + strLogNow.Replace(":", ".");
                 mstrDBCreationLog = DefaultLogPath + "\\UpdateVaults" + strNowDT + ".log";
                 if (!System.IO.Directory.Exists(DefaultLogPath))
                 {
@@ -1344,8 +1342,8 @@ namespace InstallDatabase
 
         /// <summary>
         /// License-server setup for Oracle. The tablespace flags are refreshed first for the same
-        /// reason as in SetupOracleDB. Unlike the site setup, the batch gets no log argument, and
-        /// its per-script logs are merged afterwards.
+        /// reason as in SetupOracleDB. As in the site setup, the batch writes to the creation log,
+        /// and its per-script logs are merged into it afterwards.
         /// </summary>
         private static bool SetupLicSrvOracleDB()
         {
@@ -1386,6 +1384,7 @@ namespace InstallDatabase
                 pro.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
                 pro.StartInfo.WorkingDirectory = strScriptDir;
                 pro.StartInfo.FileName = strScriptDir + "\\NewLicenseServerOracle.bat";
+                pro.StartInfo.Arguments = " > \"" + mstrDBCreationLog + "\"";
                 pro.Start();
                 pro.WaitForExit();
 
@@ -1464,6 +1463,7 @@ namespace InstallDatabase
                 pro.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
                 pro.StartInfo.WorkingDirectory = strScriptDir;
                 pro.StartInfo.FileName = strScriptDir + "\\NewLicenseServerSQL.bat";
+                pro.StartInfo.Arguments = " > \"" + mstrDBCreationLog + "\"";
                 pro.Start();
                 pro.WaitForExit();
 
@@ -1498,8 +1498,7 @@ namespace InstallDatabase
         }
 
         /// <summary>
-        /// Entry point for the license server. It builds its log name like DatabaseSetup, except
-        /// that commas, not slashes, in the short date become dots.
+        /// Entry point for the license server. It builds its log name like DatabaseSetup.
         /// </summary>
         public static bool LicSrvDatabaseSetup()
         {
@@ -1508,9 +1507,9 @@ namespace InstallDatabase
             bool blnOk = true;
             try
             {
-                string strLogNow = System.DateTime.Now.ToShortTimeString();
-                string strNowDT = System.DateTime.Now.ToShortDateString().Replace(",", ".") + "_"
-                                 + strLogNow.Replace(":", ".").Remove(strLogNow.Length - 3);
+                string strLogNow = System.DateTime.Now.ToString("HH:mm");
+                string strNowDT = System.DateTime.Now.ToShortDateString().Replace("/", ".") + "_"
+                                 + strLogNow.Replace(":", ".");
                 mstrDBCreationLog = DefaultLogPath + "\\DBCreation" + strNowDT + ".log";
                 if (!System.IO.Directory.Exists(DefaultLogPath))
                 {
@@ -1554,6 +1553,11 @@ namespace InstallDatabase
             bool blnConnect = false;
             try
             {
+                // The connection of an earlier test is closed before it is replaced.
+                if (connOracle != null)
+                {
+                    connOracle.Close();
+                }
                 connOracle = new OracleConnection(connString);
                 connOracle.Open();
                 if (connOracle.State == ConnectionState.Open)
@@ -1582,6 +1586,11 @@ namespace InstallDatabase
             bool blnConnect = false;
             try
             {
+                // The connection of an earlier test is closed before it is replaced.
+                if (connSql != null)
+                {
+                    connSql.Close();
+                }
                 connSql = new SqlConnection(connString);
                 connSql.Open();
                 if (connSql.State == ConnectionState.Open)
