@@ -168,7 +168,10 @@ namespace InstallDatabase
             }
             finally
             {
-                loKey = null;
+                if (loKey != null)
+                {
+                    loKey.Close();
+                }
             }
 
             return lsValue;
@@ -176,27 +179,31 @@ namespace InstallDatabase
 
         public static List<string> GetSqlInstanceNames()
         {
-            string lsRegPath = string.Empty;
-
             List<string> lstInstanceNames = new List<string>();
 
             try
             {
+                // The native key lists the instances of the process's own bitness; a 64-bit
+                // process also reads the Wow6432Node key, where the 32-bit instances are listed.
+                List<string> lstRegPaths = new List<string> { MSSQLSERVER_KEY_32 };
                 if (IntPtr.Size == 8)
-                    lsRegPath = MSSQLSERVER_KEY_64;
-                else
-                    lsRegPath = MSSQLSERVER_KEY_32;
+                    lstRegPaths.Add(MSSQLSERVER_KEY_64);
 
-
-                // If the key or the InstalledInstances value is absent, the null dereference
-                // throws and the empty catch returns an empty list without any message.
-                string[] sqlInstanceNames = (string[])Registry.LocalMachine.OpenSubKey(lsRegPath).GetValue("InstalledInstances");
-
-                if (sqlInstanceNames.Length != 0)
+                foreach (string lsRegPath in lstRegPaths)
                 {
-                    foreach (string lsInstance in sqlInstanceNames)
+                    // An absent key or InstalledInstances value adds no names.
+                    RegistryKey loKey = Registry.LocalMachine.OpenSubKey(lsRegPath);
+                    if (loKey == null)
+                        continue;
+                    string[] sqlInstanceNames = (string[])loKey.GetValue("InstalledInstances");
+                    loKey.Close();
+
+                    if (sqlInstanceNames != null)
                     {
-                        lstInstanceNames.Add(Environment.MachineName + "\\" + lsInstance);
+                        foreach (string lsInstance in sqlInstanceNames)
+                        {
+                            lstInstanceNames.Add(Environment.MachineName + "\\" + lsInstance);
+                        }
                     }
                 }
             }
@@ -218,7 +225,9 @@ namespace InstallDatabase
                 // The 32-bit key is read first; the Wow6432Node key is tried only in a 64-bit
                 // process and only when the first read gives no names.
                 lsRegPath = MSSQLSERVER_KEY_32;
-                string[] loSqlInstanceNames = (string[])Registry.LocalMachine.OpenSubKey(lsRegPath).GetValue("InstalledInstances");
+                RegistryKey loKey = Registry.LocalMachine.OpenSubKey(lsRegPath);
+                string[] loSqlInstanceNames = (string[])loKey.GetValue("InstalledInstances");
+                loKey.Close();
 
                 if (loSqlInstanceNames != null && loSqlInstanceNames.Length != 0)
                 {
@@ -231,7 +240,9 @@ namespace InstallDatabase
                     if (IntPtr.Size == 8)
                     {
                         lsRegPath = MSSQLSERVER_KEY_64;
-                        loSqlInstanceNames = (string[])Registry.LocalMachine.OpenSubKey(lsRegPath).GetValue("InstalledInstances");
+                        loKey = Registry.LocalMachine.OpenSubKey(lsRegPath);
+                        loSqlInstanceNames = (string[])loKey.GetValue("InstalledInstances");
+                        loKey.Close();
 
                         // A missing 64-bit value gives null here and throws; the empty catch then
                         // returns an empty string.
