@@ -4,6 +4,7 @@ using System.Configuration.Install;
 using System.Data.SqlClient;
 using System.Resources;
 using System.IO;
+using System.Text.RegularExpressions;
 
 namespace InstallDataBase
 {
@@ -56,7 +57,10 @@ namespace InstallDataBase
             }
             else
             {
-                connectionString = "server=" + Server + "; " + "database="+dataBase+"; " + "uid=" + LoginUser + "; " + "pwd=" + Password + ";";
+                // The builder quotes a value that holds ";", "=" or a quote, so a password such as
+                // "a;b" stays one value.
+                connectionString = new SqlConnectionStringBuilder { DataSource = Server ?? "", InitialCatalog = dataBase ?? "",
+                                                                    UserID = LoginUser ?? "", Password = Password ?? "" }.ConnectionString;
             }
 
             return connectionString;
@@ -137,11 +141,10 @@ namespace InstallDataBase
                 // sqlScript.sqlString.
                 string strSqlString = sqlScript.sqlString;
                 //分解执行Sql语句
-                strSqlString = strSqlString.Replace("GO", "|");
-                // Every "GO" is replaced, including one inside a word or string literal, so such
-                // text also splits a batch. The match is case-sensitive, so a lowercase "go" stays
-                // in the batch.
-                strSQLCmd = strSqlString.Split('|');
+                // Only a line that holds GO alone separates two batches, so a G and an O inside a
+                // name, word or literal stay in their statement. The match is case-sensitive, so a
+                // lowercase "go" line stays in the batch.
+                strSQLCmd = Regex.Split(strSqlString, @"^\s*GO\s*$", RegexOptions.Multiline);
 
                 //执行该sql脚本
                 for (int i = 0; i <= strSQLCmd.Length - 1; i++)
@@ -155,12 +158,13 @@ namespace InstallDataBase
 
                         try
                         {
-                            // A failing batch is swallowed so that later batches still run; the
-                            // method still returns true as long as the connection opened.
+                            // A failing batch ends the script: the handlers below show its error,
+                            // and the method returns false.
                             command.ExecuteNonQuery();
                         }
                         catch (Exception)
                         {
+                            throw;
                         }
                     }
 
@@ -258,10 +262,17 @@ namespace InstallDataBase
             command.Parameters.AddWithValue("@webSitePath", (object)deploymentPath ?? DBNull.Value);
             command.Parameters.AddWithValue("@webSiteDomain", (object)deploymentServer ?? DBNull.Value);
             conn.Open();
-            // The count covers both UPDATEs together, so the result is true if at least one of the
-            // two rows exists.
-            int result = command.ExecuteNonQuery();
-            conn.Close();
+            int result;
+            try
+            {
+                // The count covers both UPDATEs together, so the result is true if at least one of
+                // the two rows exists.
+                result = command.ExecuteNonQuery();
+            }
+            finally
+            {
+                conn.Close();
+            }
 
            
 
