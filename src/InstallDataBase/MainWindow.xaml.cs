@@ -556,6 +556,16 @@ namespace InstallDatabase
             return result;
         }
 
+        /// <summary>
+        /// A server is local when its host, the part before any "\" or ",", is ".", "(local)",
+        /// "localhost" or this machine's name, ignoring case. "DBHOST\SQLEXPRESS" on machine
+        /// "dbhost" is local; "DB10" on machine "DB1" is not.
+        /// </summary>
+        private static bool IsLocalServer(string server)
+        {
+            return new[] { ".", "(local)", "localhost", Environment.MachineName }.Contains(server.Split('\\', ',')[0].Trim(), StringComparer.OrdinalIgnoreCase);
+        }
+
         private bool NextOnDataSchemaSqlSrv()
         {
             const string typename = "{0} in NextOnDataSchemaSqlSrv";
@@ -571,11 +581,7 @@ namespace InstallDatabase
                         return false;
                     }
 
-                    // The server counts as local when its host, the part before any "\" or ",",
-                    // is ".", "(local)", "localhost" or this machine's name, ignoring case.
-                    // "DBHOST\SQLEXPRESS" on machine "dbhost" is local; "DB10" on machine "DB1" is
-                    // not.
-                    if (!new[] { ".", "(local)", "localhost", Environment.MachineName }.Contains(GlobalSettings.Current.OracleAlias.Split('\\', ',')[0].Trim(), StringComparer.OrdinalIgnoreCase))
+                    if (!IsLocalServer(GlobalSettings.Current.OracleAlias))
                     {
                         // A path starting with "\" is taken as UNC. Any other path on a remote
                         // server is allowed after the OK prompt without checking that it exists,
@@ -805,7 +811,7 @@ namespace InstallDatabase
 
                     // Unlike NextOnDataSchemaSqlSrv, the remote case has no UNC prompt here. The
                     // file always has to exist as seen from this machine.
-                    if (!new[] { ".", "(local)", "localhost", Environment.MachineName }.Contains(GlobalSettings.Current.OracleAlias.Split('\\', ',')[0].Trim(), StringComparer.OrdinalIgnoreCase))
+                    if (!IsLocalServer(GlobalSettings.Current.OracleAlias))
                     {
                         if (!File.Exists(GlobalSettings.Current.DataDumpFile))
                         {
