@@ -70,12 +70,12 @@ namespace InstallDatabase
                 }
             }
 
-            string strSPFSrvMangeFilePath = Path.Combine(mstrSPFFilesFolder, "ServerManager", "SPFServerManager.xml");
+            string strSPFSrvMngrFilePath = Path.Combine(mstrSPFFilesFolder, "ServerManager", "SPFServerManager.xml");
             XmlDocument xmldocSrvMngr = new XmlDocument();
             // The server manager file is loaded without an existence check, so a missing file
             // shows up here as a load exception. Run UpdateServerManagerXML first if its values
             // should be the current ones.
-            xmldocSrvMngr.Load(strSPFSrvMangeFilePath);
+            xmldocSrvMngr.Load(strSPFSrvMngrFilePath);
             string xPathSrvMngr = "/configuration/appSettings/";
             if (pstrDBType.ToUpper() == "SQLSERVER")
             {
@@ -382,11 +382,11 @@ namespace InstallDatabase
                 throw new Exception(strLSConfigFilePath + " file not found.");
             }
 
-            XmlDocument lsXpmlDoc = new XmlDocument();
-            lsXpmlDoc.Load(strLSConfigFilePath);
+            XmlDocument lsXmlDoc = new XmlDocument();
+            lsXmlDoc.Load(strLSConfigFilePath);
 
-            XmlNode parentNode = lsXpmlDoc.SelectSingleNode("/configuration/appSettings");
-            XmlNodeList lsXmlNodeList = lsXpmlDoc.SelectNodes("/configuration/appSettings/add");
+            XmlNode parentNode = lsXmlDoc.SelectSingleNode("/configuration/appSettings");
+            XmlNodeList lsXmlNodeList = lsXmlDoc.SelectNodes("/configuration/appSettings/add");
 
 
             // The license server takes its database values from the same mssql or oracle branch as
@@ -426,7 +426,7 @@ namespace InstallDatabase
             }
 
             //Save
-            lsXpmlDoc.Save(strLSConfigFilePath);
+            lsXmlDoc.Save(strLSConfigFilePath);
 
             //Update Connection String
             UpdateConnectionString(strLSConfigFilePath, pstrDBType, pstrConnectionString);
