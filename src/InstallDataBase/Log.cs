@@ -11,16 +11,16 @@ namespace InstallDataBase
         /// The log sits next to the running executable, so it is written wherever the installer was
         /// started from.
         /// </summary>
-        static object LOGFILE = Application.StartupPath + @"\Install.Log";
+        static string LOGFILE = Application.StartupPath + @"\Install.Log";
         public static void Write(String message)
         {
             StreamWriter sw;
             // Appends when the file exists and creates it otherwise. An exception before Close
             // leaves the file open.
-            if (File.Exists(LOGFILE.ToString()))
-                sw = new StreamWriter(LOGFILE.ToString(), true);
+            if (File.Exists(LOGFILE))
+                sw = new StreamWriter(LOGFILE, true);
             else
-                sw = File.CreateText(LOGFILE.ToString());
+                sw = File.CreateText(LOGFILE);
 
 
             sw.WriteLine("-----------------------------------");
