@@ -1289,14 +1289,14 @@ namespace InstallDatabase
                     {
                         // Both "name" and "address" must be present, or the endpoint is left as it
                         // is.
-                        if (node.Name == "endpoint" && node is XmlElement && ((XmlElement)node).Attributes["name"] != null && ((XmlElement)node).Attributes["address"] != null)
+                        if (node.Name == "endpoint" && node is XmlElement && node.Attributes["name"] != null && node.Attributes["address"] != null)
                         {
-                            switch (((XmlElement)node).Attributes["name"].Value)
+                            switch (node.Attributes["name"].Value)
                             {
                                 // This endpoint gets both server and site. "basic" and "wsHttp"
                                 // get only DataServerName.
                                 case "IQdas_Web_ServicePort":
-                                    temp = ReplaceUrlWithServerSiteName(((XmlElement)node).Attributes["address"].Value,
+                                    temp = ReplaceUrlWithServerSiteName(node.Attributes["address"].Value,
                                                                         GlobalSettings.Current.QdasServerName,
                                                                         GlobalSettings.Current.QdasSiteName);
                                     if (string.IsNullOrEmpty(temp))
@@ -1305,23 +1305,23 @@ namespace InstallDatabase
                                         // endpoint without writing.
                                         continue;
                                     }
-                                    ((XmlElement)node).Attributes["address"].Value = temp;
+                                    node.Attributes["address"].Value = temp;
                                     break;
                                 case "basic":
-                                    temp = ReplaceUrlWithServerSiteName(((XmlElement)node).Attributes["address"].Value,
+                                    temp = ReplaceUrlWithServerSiteName(node.Attributes["address"].Value,
                                                                        GlobalSettings.Current.DataServerName, null);
                                     if (string.IsNullOrEmpty(temp))
                                     {
                                         continue;
                                     }
-                                    ((XmlElement)node).Attributes["address"].Value = temp;
+                                    node.Attributes["address"].Value = temp;
                                     break;
                                 case "wsHttp":
-                                    temp = ReplaceUrlWithServerSiteName(((XmlElement)node).Attributes["address"].Value,
+                                    temp = ReplaceUrlWithServerSiteName(node.Attributes["address"].Value,
                                                                         GlobalSettings.Current.DataServerName, null);
                                     if (!string.IsNullOrEmpty(temp))
                                     {
-                                        ((XmlElement)node).Attributes["address"].Value = temp;
+                                        node.Attributes["address"].Value = temp;
                                     }
 
                                     break;
