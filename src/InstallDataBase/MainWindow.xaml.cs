@@ -1095,10 +1095,7 @@ namespace InstallDatabase
             // ShowDialog returns bool?, so comparing with true treats a null result as cancel.
             if (openFileDialog1.ShowDialog() == true)
             {
-
-                string localFilePath = openFileDialog1.FileName;
-                GlobalSettings.Current.DataDumpFile = localFilePath;
-
+                GlobalSettings.Current.DataDumpFile = openFileDialog1.FileName;
             }
         }
 

@@ -1729,7 +1729,7 @@ namespace InstallDatabase
                 arResult = ExecuteSQLAndAppendResultToList("select name from v$datafile");
                 if (arResult.Count > 0)
                 {
-                    strPath = System.IO.Path.GetDirectoryName(arResult[0].ToString());
+                    strPath = System.IO.Path.GetDirectoryName(arResult[0]);
                 }
             }
             catch (Exception ex)
