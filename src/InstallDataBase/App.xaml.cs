@@ -142,9 +142,9 @@ namespace InstallDatabase
                     {
                         // Every "add" element under listeners needs a "name" attribute, or this
                         // lookup throws. Only the first "listeners" child of the root is searched.
-                        XElement rollingTraceListenerAttri = listeners.Elements("add").FirstOrDefault(e => e.Attribute("name").Value == "Rolling TraceListener");
-                        if (rollingTraceListenerAttri != null)
-                            rollingTraceListenerAttri.SetAttributeValue("fileName", spflsTracePath);
+                        XElement traceListener = listeners.Elements("add").FirstOrDefault(e => e.Attribute("name").Value == "Rolling TraceListener");
+                        if (traceListener != null)
+                            traceListener.SetAttributeValue("fileName", spflsTracePath);
                         // The file is saved whenever a listeners element exists, even if no named
                         // listener matched.
                         xmlConfig.Save(strPath);
@@ -174,21 +174,21 @@ namespace InstallDatabase
                     XElement listeners = xmlConfig.Elements("listeners").FirstOrDefault();
                     if (listeners != null)
                     {
-                        XElement rollingTraceListenerAttri = listeners.Elements("add").FirstOrDefault(e => e.Attribute("name").Value == "Rolling TraceListener");
-                        if (rollingTraceListenerAttri != null)
-                            rollingTraceListenerAttri.SetAttributeValue("fileName", rollingPath);
+                        XElement traceListener = listeners.Elements("add").FirstOrDefault(e => e.Attribute("name").Value == "Rolling TraceListener");
+                        if (traceListener != null)
+                            traceListener.SetAttributeValue("fileName", rollingPath);
 
-                        rollingTraceListenerAttri = listeners.Elements("add").FirstOrDefault(e => e.Attribute("name").Value == "XML Trace Listener");
-                        if (rollingTraceListenerAttri != null)
-                            rollingTraceListenerAttri.SetAttributeValue("fileName", XMLPath);
+                        traceListener = listeners.Elements("add").FirstOrDefault(e => e.Attribute("name").Value == "XML Trace Listener");
+                        if (traceListener != null)
+                            traceListener.SetAttributeValue("fileName", XMLPath);
 
-                        rollingTraceListenerAttri = listeners.Elements("add").FirstOrDefault(e => e.Attribute("name").Value == "API Rolling TraceListener");
-                        if (rollingTraceListenerAttri != null)
-                            rollingTraceListenerAttri.SetAttributeValue("fileName", APIPath);
+                        traceListener = listeners.Elements("add").FirstOrDefault(e => e.Attribute("name").Value == "API Rolling TraceListener");
+                        if (traceListener != null)
+                            traceListener.SetAttributeValue("fileName", APIPath);
 
-                        rollingTraceListenerAttri = listeners.Elements("add").FirstOrDefault(e => e.Attribute("name").Value == "Metering Rolling TraceListener");
-                        if (rollingTraceListenerAttri != null)
-                            rollingTraceListenerAttri.SetAttributeValue("fileName", MeteringPath);
+                        traceListener = listeners.Elements("add").FirstOrDefault(e => e.Attribute("name").Value == "Metering Rolling TraceListener");
+                        if (traceListener != null)
+                            traceListener.SetAttributeValue("fileName", MeteringPath);
                         xmlConfig.Save(strPath);
                     }
 
@@ -206,13 +206,13 @@ namespace InstallDatabase
                     XElement listeners = xmlConfig.Elements("listeners").FirstOrDefault();
                     if (listeners != null)
                     {
-                        XElement rollingTraceListenerAttri = listeners.Elements("add").FirstOrDefault(e => e.Attribute("name").Value == "Rolling TraceListener");
-                        if (rollingTraceListenerAttri != null)
-                            rollingTraceListenerAttri.SetAttributeValue("fileName", rollingPath);
+                        XElement traceListener = listeners.Elements("add").FirstOrDefault(e => e.Attribute("name").Value == "Rolling TraceListener");
+                        if (traceListener != null)
+                            traceListener.SetAttributeValue("fileName", rollingPath);
 
-                        rollingTraceListenerAttri = listeners.Elements("add").FirstOrDefault(e => e.Attribute("name").Value == "XML Trace Listener");
-                        if (rollingTraceListenerAttri != null)
-                            rollingTraceListenerAttri.SetAttributeValue("fileName", XMLPath);
+                        traceListener = listeners.Elements("add").FirstOrDefault(e => e.Attribute("name").Value == "XML Trace Listener");
+                        if (traceListener != null)
+                            traceListener.SetAttributeValue("fileName", XMLPath);
 
                         xmlConfig.Save(strPath);
                     }
@@ -231,13 +231,13 @@ namespace InstallDatabase
                     XElement listeners = xmlConfig.Elements("listeners").FirstOrDefault();
                     if (listeners != null)
                     {
-                        XElement rollingTraceListenerAttri = listeners.Elements("add").FirstOrDefault(e => e.Attribute("name").Value == "Rolling TraceListener");
-                        if (rollingTraceListenerAttri != null)
-                            rollingTraceListenerAttri.SetAttributeValue("fileName", rollingPath);
+                        XElement traceListener = listeners.Elements("add").FirstOrDefault(e => e.Attribute("name").Value == "Rolling TraceListener");
+                        if (traceListener != null)
+                            traceListener.SetAttributeValue("fileName", rollingPath);
 
-                        rollingTraceListenerAttri = listeners.Elements("add").FirstOrDefault(e => e.Attribute("name").Value == "XML Trace Listener");
-                        if (rollingTraceListenerAttri != null)
-                            rollingTraceListenerAttri.SetAttributeValue("fileName", XMLPath);
+                        traceListener = listeners.Elements("add").FirstOrDefault(e => e.Attribute("name").Value == "XML Trace Listener");
+                        if (traceListener != null)
+                            traceListener.SetAttributeValue("fileName", XMLPath);
 
                         xmlConfig.Save(strPath);
                     }
@@ -256,13 +256,13 @@ namespace InstallDatabase
                     XElement listeners = xmlConfig.Elements("listeners").FirstOrDefault();
                     if (listeners != null)
                     {
-                        XElement rollingTraceListenerAttri = listeners.Elements("add").FirstOrDefault(e => e.Attribute("name").Value == "Rolling TraceListener");
-                        if (rollingTraceListenerAttri != null)
-                            rollingTraceListenerAttri.SetAttributeValue("fileName", rollingPath);
+                        XElement traceListener = listeners.Elements("add").FirstOrDefault(e => e.Attribute("name").Value == "Rolling TraceListener");
+                        if (traceListener != null)
+                            traceListener.SetAttributeValue("fileName", rollingPath);
 
-                        rollingTraceListenerAttri = listeners.Elements("add").FirstOrDefault(e => e.Attribute("name").Value == "XML Trace Listener");
-                        if (rollingTraceListenerAttri != null)
-                            rollingTraceListenerAttri.SetAttributeValue("fileName", XMLPath);
+                        traceListener = listeners.Elements("add").FirstOrDefault(e => e.Attribute("name").Value == "XML Trace Listener");
+                        if (traceListener != null)
+                            traceListener.SetAttributeValue("fileName", XMLPath);
 
                         xmlConfig.Save(strPath);
                     }
