@@ -156,16 +156,9 @@ namespace InstallDataBase
                     {
                         command.CommandText = strSQLCmd[i];
 
-                        try
-                        {
-                            // A failing batch ends the script: the handlers below show its error,
-                            // and the method returns false.
-                            command.ExecuteNonQuery();
-                        }
-                        catch (Exception)
-                        {
-                            throw;
-                        }
+                        // A failing batch ends the script: the handlers below show its error, and
+                        // the method returns false.
+                        command.ExecuteNonQuery();
                     }
 
                 }
